@@ -45,11 +45,10 @@ public sealed class StartupTests : FileTests
     public void SeveralContexts_BindTheSectionsOfEach()
     {
         using var provider = new ServiceCollection().BuildServiceProviderWithConfigurationFile(
-            [SampleContext.App, SampleContext.Secrets], "test", Write(App), Key);
+            [SampleContext.App, new SampleContext(new SettingsDeclaration<Credentials>("Login"))], "test", Write(App + "\n[Login]\nToken = \"t\"\n"));
 
         Assert.Equal("demo", provider.GetRequiredService<IOptions<AppSettings>>().Value.Name);
-        provider.GetRequiredService<ConfigurationFile>().Save(new Credentials { Token = "t" });
-        Assert.Equal("t", provider.GetRequiredService<IConfiguration>()["Credentials:Token"]);
+        Assert.Equal("t", provider.GetRequiredService<IOptions<Credentials>>().Value.Token);
     }
 
     [Fact]
