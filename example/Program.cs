@@ -1,5 +1,4 @@
 using Confio;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
@@ -18,7 +17,9 @@ if (args.Length > 1)
 {
     // Credentials is a protected section: it is saved encrypted with the user's default protection.
     provider.GetRequiredService<ConfigurationFile>().Save(new Credentials { Token = args[1] });
-    Console.WriteLine($"Credentials: {provider.GetRequiredService<IConfiguration>()["Credentials:Token"]}");
+    // Read back from the file: a new start decrypts the section with the same user key.
+    using var reread = new ServiceCollection().BuildServiceProviderWithConfigurationFile(new ExampleContext(), "Confio.Example", args[0]);
+    Console.WriteLine($"Credentials: {reread.GetRequiredService<IOptions<Credentials>>().Value.Token}");
 }
 
 return 0;

@@ -91,7 +91,7 @@ public sealed class ConfigurationFile : IDisposable
     }
 
     private IEnumerable<SettingsDeclaration> ProtectedSections() =>
-        Definition.Declarations.Values.Where(declaration => declaration.IsProtected && _document.ContainsKey(declaration.Name)).ToList();
+        Definition.Declarations.Values.Where(declaration => declaration.IsProtected && _document.ContainsKey(declaration.Name));
 
     /// <summary>A protected section is one base64 string at the root of the document.</summary>
     private byte[] Cipher(SettingsDeclaration declaration) => _document[declaration.Name] is string text
