@@ -115,7 +115,7 @@ public sealed class ConfigurationFile : IDisposable
     {
         _document[declaration.Name] = node;
         stream.SetLength(0);
-        return Encoding.UTF8.GetBytes(TomlNodes.Encode(_document));
+        return Encode(_document);
     }
 
     private void Saved(SettingsDeclaration declaration, TomlTable table)
