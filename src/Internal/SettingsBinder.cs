@@ -53,7 +53,8 @@ internal static class SettingsBinder
         var members = info.Members
             .Select(member => (Member: member, Property: member.DeclaringType.GetProperty(member.MemberName)!, Section: section.GetSection(member.JsonName ?? member.MemberName)))
             .ToList();
-        var parameters = members.Where(item => item.Member.IsConstructorParameter).ToList();
+        var parameters = members.Where(item => item.Member.IsConstructorParameter)
+            .ToDictionary(item => item.Member.MemberName, StringComparer.OrdinalIgnoreCase);
         object instance;
         if (parameters.Count == 0) instance = current ?? Create(info, type);
         else
@@ -61,10 +62,10 @@ internal static class SettingsBinder
             // The constructor is the public one whose parameters are exactly these members; a key
             // the file does not hold takes the current object's value.
             var constructor = type.GetConstructors().Single(candidate => candidate.GetParameters().Length == parameters.Count &&
-                candidate.GetParameters().All(parameter => parameters.Any(item => string.Equals(item.Member.MemberName, parameter.Name, StringComparison.OrdinalIgnoreCase))));
+                candidate.GetParameters().All(parameter => parameters.ContainsKey(parameter.Name!)));
             instance = constructor.Invoke(constructor.GetParameters().Select(parameter =>
             {
-                var item = parameters.First(item => string.Equals(item.Member.MemberName, parameter.Name, StringComparison.OrdinalIgnoreCase));
+                var item = parameters[parameter.Name!];
                 return Read(item.Section, parameter.ParameterType, current is null ? null : item.Property.GetValue(current), definition);
             }).ToArray());
         }
