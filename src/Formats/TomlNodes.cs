@@ -40,9 +40,8 @@ internal static class TomlNodes
             {
                 if (!parent.TryGetValue(keys[keys.Length - 1], out var existing))
                 {
-                    var array = new TomlTableArray();
-                    existing = array;
-                    parent.Add(keys[keys.Length - 1], array);
+                    existing = new TomlTableArray();
+                    parent.Add(keys[keys.Length - 1], existing);
                 }
 
                 // Each [[name]] header appends a fresh table to the array, creating the array on
@@ -67,9 +66,8 @@ internal static class TomlNodes
         {
             if (!parent.TryGetValue(key, out var node))
             {
-                var created = new TomlTable();
-                node = created;
-                parent.Add(key, created);
+                node = new TomlTable();
+                parent.Add(key, node);
             }
 
             // A key that already holds an array of tables resolves to its last element, so a later
